@@ -1,0 +1,13 @@
+namespace RUCS2017DatasourceLightspeed
+{
+    /// <summary>
+    /// Settings read from the datasource JSON; Cluster picks the regional endpoint.
+    /// </summary>
+    public class TLightspeedDatasourceSettings
+    {
+        public string ApiKey{ get; set; }
+        public string ApiSecret { get; set; }
+        public string Language { get; set; }
+        public string Cluster { get; set; }
+    }
+}
