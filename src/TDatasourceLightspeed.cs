@@ -302,6 +302,11 @@ namespace RUCS2017DatasourceLightspeed
                     _baseUrl = "https://api.webshopapp.com/";
                 }
 
+                if (!string.IsNullOrEmpty(mSettings.BaseUrl))
+                {
+                    _baseUrl = mSettings.BaseUrl;
+                }
+
                 _baseUrl += $"{mSettings.Language}/customers";
 
                 // Basic authentication is base64 of "key:secret" in UTF-8, encoded once and reused

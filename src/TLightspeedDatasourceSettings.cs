@@ -9,5 +9,9 @@ namespace RUCS2017DatasourceLightspeed
         public string ApiSecret { get; set; }
         public string Language { get; set; }
         public string Cluster { get; set; }
+        /// <summary>
+        /// Optional; when set, used in place of the cluster's endpoint.
+        /// </summary>
+        public string BaseUrl { get; set; }
     }
 }
