@@ -6,6 +6,7 @@ using CloudCTI.Datasource2;
 namespace RUCS2017DatasourceLightspeed
 {
     using System.IO;
+    using System.Linq;
     using System.Net;
     using System.Text;
     using System.Threading;
@@ -32,6 +33,12 @@ namespace RUCS2017DatasourceLightspeed
         /// previous one stopped.
         /// </summary>
         private int _page = 1;
+
+        /// <summary>
+        /// Customers of the current page already read, so a call that leaves mid-page is resumed
+        /// at the next customer.
+        /// </summary>
+        private int _item;
 
         /// <summary>
         /// Returns true while more rows may follow; false on end of data or failure, with Failed
@@ -84,13 +91,13 @@ namespace RUCS2017DatasourceLightspeed
                                 // return false at once.
                                 if (json.HasValues)
                                 {
-                                    foreach (var item in json)
+                                    foreach (var item in json.Skip(_item))
                                     {
+                                        _item++;
                                         // contact.
                                         var id = (string)item["id"];
-                                        // Missing name parts become empty, so the name can have
-                                        // double or trailing spaces.
-                                        var name = $"{(string)item["firstname"]} {(string)item["middlename"]} {(string)item["lastname"]}";
+                                        // Only the name parts present are joined, with single spaces.
+                                        var name = string.Join(" ", new[] { (string)item["firstname"], (string)item["middlename"], (string)item["lastname"] }.Where(aPart => !string.IsNullOrEmpty(aPart)));
                                         var phone = (string)item["phone"];
                                         var mobile = (string)item["mobile"];
 
@@ -106,16 +113,19 @@ namespace RUCS2017DatasourceLightspeed
 
                                                 if (aList.Count >= aRequestSize)
                                                 {
-                                                    // Leaving mid-page still advances the page counter
-                                                    // below, so the remaining customers on that page are
-                                                    // never returned.
+                                                    // Leaving mid-page keeps the page, so the next call
+                                                    // goes on after the last customer read.
                                                     break;
                                                 }
                                             }
                                         }
                                     }
 
-                                    _page++;
+                                    if (_item == json.Count())
+                                    {
+                                        _page++;
+                                        _item = 0;
+                                    }
                                 }
                                 else
                                 {
@@ -186,10 +196,10 @@ namespace RUCS2017DatasourceLightspeed
                     var httpResponse = ex.Response as HttpWebResponse;
 
                     // ex.Response is null when no HTTP response came back, such as on a name
-                    // resolution or connection failure.
-                    FireLogEvent(TDatasourceLogLevelEnum.DEBUG, $"Http Status Code: {httpResponse.StatusCode}");
+                    // resolution or connection failure; that gives a null response too.
+                    FireLogEvent(TDatasourceLogLevelEnum.DEBUG, $"Http Status Code: {httpResponse?.StatusCode}");
 
-                    if ((int)httpResponse.StatusCode == 429)
+                    if ((int?)httpResponse?.StatusCode == 429)
                     {
                         attempts++;
                         if (attempts < aRetries)

@@ -45,7 +45,7 @@ namespace Tests
         public void ImportGivesFieldsTotalAndOneRowPerCustomerWithIdAndNumber()
         {
             var customers = @"[
-                {""id"": 1, ""firstname"": ""F1"", ""middlename"": ""M1"", ""lastname"": ""L1"", ""phone"": ""0101"", ""mobile"": """"},
+                {""id"": 1, ""firstname"": ""F1"", ""lastname"": ""L1"", ""phone"": ""0101"", ""mobile"": """"},
                 {""id"": 2, ""firstname"": ""F2"", ""middlename"": ""M2"", ""lastname"": ""L2"", ""phone"": """", ""mobile"": ""0602""},
                 {""id"": 3, ""firstname"": ""F3"", ""lastname"": ""L3"", ""phone"": """", ""mobile"": """"},
                 {""firstname"": ""F4"", ""lastname"": ""L4"", ""phone"": ""0104""}]";
@@ -57,8 +57,18 @@ namespace Tests
             Assert.Equal(4, total);
             Assert.False(datasource.Failed);
             Assert.Equal(2, rows.Count);
-            Assert.Equal(new[] { "1", "F1 M1 L1", "0101", "", "https://us.lightspeedapp.com/?name=customer.views.customer&form_name=view&id=1&tab=details" }, rows[0]);
+            Assert.Equal(new[] { "1", "F1 L1", "0101", "", "https://us.lightspeedapp.com/?name=customer.views.customer&form_name=view&id=1&tab=details" }, rows[0]);
             Assert.Equal(new[] { "2", "F2 M2 L2", "", "0602" }, rows[1].Take(4));
+        }
+
+        [Fact]
+        public void ImportReadsEveryCustomerOnceAcrossPagesAndBatches()
+        {
+            var customers = "[" + string.Join(",", Enumerable.Range(1, 300).Select(i => $"{{\"id\": {i}, \"phone\": \"{i}\"}}")) + "]";
+
+            var rows = ImportFromApi(new TDatasourceLightspeed(), customers, "secret", out _);
+
+            Assert.Equal(Enumerable.Range(1, 300).Select(i => i.ToString()), rows.Select(r => r[0]));
         }
 
         [Fact]
@@ -68,14 +78,19 @@ namespace Tests
         }
 
         [Fact]
-        public void RefusedAuthorizationFailsTheImport()
+        public void RefusedAuthorizationOrUnreachableServerFailsTheImport()
         {
             var refused = new TDatasourceLightspeed();
             var refusedRows = ImportFromApi(refused, "[{\"id\": 1, \"phone\": \"1\"}]", "wrong", out var refusedTotal);
+            var unreachable = new TDatasourceLightspeed();
+            var unreachableRows = Import(unreachable, FreePort(), "secret", out var unreachableTotal);
 
             Assert.True(refused.Failed);
             Assert.Empty(refusedRows);
             Assert.Null(refusedTotal);
+            Assert.True(unreachable.Failed);
+            Assert.Empty(unreachableRows);
+            Assert.Null(unreachableTotal);
         }
     }
 }
