@@ -24,8 +24,8 @@ namespace Tests
             return port;
         }
 
-        private static List<string[]> Import(TDatasourceLightspeed aDatasource, int aPort, string aSecret, out int? aTotal, int aRequestSize = 100) =>
-            aDatasource.Import($"{{\"ApiKey\":\"key\",\"ApiSecret\":\"{aSecret}\",\"Language\":\"nl\",\"Cluster\":\"eu\",\"BaseUrl\":\"http://127.0.0.1:{aPort}/\"}}", aRequestSize, out aTotal);
+        private static List<string[]> Import(TDatasourceLightspeed aDatasource, int aPort, string aSecret, out int? aTotal) =>
+            aDatasource.Import($"{{\"ApiKey\":\"key\",\"ApiSecret\":\"{aSecret}\",\"Language\":\"nl\",\"Cluster\":\"eu\",\"BaseUrl\":\"http://127.0.0.1:{aPort}/\"}}", 100, out aTotal);
 
         private static List<string[]> ImportFromApi(TDatasourceLightspeed aDatasource, string aCustomersJson, string aSecret, out int? aTotal)
         {
