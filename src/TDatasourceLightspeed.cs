@@ -217,6 +217,9 @@ namespace RUCS2017DatasourceLightspeed
                     {
                         retry = false;
                     }
+
+                    // The error response holds the connection until it is closed.
+                    ex.Response?.Close();
                 }
             } while (retry);
 
