@@ -324,9 +324,7 @@ namespace RUCS2017DatasourceLightspeed
 
                 // Basic authentication is base64 of "key:secret" in UTF-8, encoded once and reused
                 // for every request.
-                var encodedAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{mSettings.ApiKey}:{mSettings.ApiSecret}"));
-
-                _basicAuth = encodedAuth;
+                _basicAuth = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{mSettings.ApiKey}:{mSettings.ApiSecret}"));
             }
             catch
             {
@@ -346,8 +344,7 @@ namespace RUCS2017DatasourceLightspeed
                 using (var sr = new StreamReader(response.GetResponseStream()))
                 {
                     var data = JObject.Parse(sr.ReadToEnd());
-                    var json = data;
-                    total = (int)json["count"];
+                    total = (int)data["count"];
                 }
             }
 
