@@ -86,15 +86,14 @@ namespace RUCS2017DatasourceLightspeed
                             using (var sr = new StreamReader(response.GetResponseStream()))
                             {
                                 var data = JObject.Parse(sr.ReadToEnd());
-                                var json = data["customers"];
+                                var customers = data["customers"];
                                 // An empty customers array marks the end of data, so later calls
                                 // return false at once.
-                                if (json.HasValues)
+                                if (customers.HasValues)
                                 {
-                                    foreach (var item in json.Skip(_item))
+                                    foreach (var item in customers.Skip(_item))
                                     {
                                         _item++;
-                                        // contact.
                                         var id = (string)item["id"];
                                         // Only the name parts present are joined, with single spaces.
                                         var name = string.Join(" ", new[] { (string)item["firstname"], (string)item["middlename"], (string)item["lastname"] }.Where(aPart => !string.IsNullOrEmpty(aPart)));
@@ -121,7 +120,7 @@ namespace RUCS2017DatasourceLightspeed
                                         }
                                     }
 
-                                    if (_item == json.Count())
+                                    if (_item == customers.Count())
                                     {
                                         _page++;
                                         _item = 0;
