@@ -179,8 +179,6 @@ namespace RUCS2017DatasourceLightspeed
                 request.Headers.Add("Authorization", $"Basic {_basicAuth}");
                 request.Accept = "application/json";
 
-                response = null;
-
                 try
                 {
                     // GetResponse throws WebException for non-success status codes, so 429 arrives
@@ -209,7 +207,7 @@ namespace RUCS2017DatasourceLightspeed
                         else
                         {
                             retry = false;
-                            FireLogEvent(TDatasourceLogLevelEnum.ERROR, $"Maximum amount of attempts reached.");
+                            FireLogEvent(TDatasourceLogLevelEnum.ERROR, "Maximum amount of attempts reached.");
                         }
                     }
                     else
